@@ -169,10 +169,10 @@ namespace WorldZero
         /// </summary>
         private void OpenUrl(string url){try{Core.Https(url);Process.Start(url);}catch(Exception ex){Log(ex.Message);}}
         /// <summary>
-        /// Update becomes available again only when a plan exists, so finishing a failed or
-        /// cancelled run does not re-enable it without a fresh check.
+        /// Update becomes available again only when a plan with actions exists, so finishing a
+        /// failed or cancelled run does not re-enable it without a fresh check.
         /// </summary>
-        private void Busy(bool value){busy=value;check.Enabled=!value;browse.Enabled=!value;server.Enabled=!value;remove.Enabled=!value;cancel.Enabled=value;update.Enabled=!value&&plan!=null;}
+        private void Busy(bool value){busy=value;check.Enabled=!value;browse.Enabled=!value;server.Enabled=!value;remove.Enabled=!value;cancel.Enabled=value;update.Enabled=!value&&plan?.actions.Count>0;}
         private void ValidateFolder()
         {
             if(string.IsNullOrEmpty(settings.folder)||!Directory.Exists(settings.folder))throw new Exception("Сначала выбери папку сборки");
@@ -238,7 +238,7 @@ namespace WorldZero
                 ValidateFolder();if(applying||JavaRunning()){Log("Закрой Minecraft и лаунчер перед обновлением.");return;}
                 DialogResult confirm=MessageBox.Show(this,"Обновление подменит файлы сборки. Миры и личные настройки будут сохранены. Продолжить?","Подтвердите обновление",MessageBoxButtons.OKCancel,MessageBoxIcon.Question);
                 if(confirm!=DialogResult.OK)return;
-                Busy(true);applying=true;cancellation=new CancellationTokenSource();progress.Value=0;status.Text="Подготовка обновления и создание предварительного резерва…";
+                Busy(true);cancellation=new CancellationTokenSource();progress.Value=0;status.Text="Подготовка обновления и создание предварительного резерва…";
                 // The plan, folder and checkbox are captured on the UI thread before the
                 // background task starts. This way a later change to the form cannot alter what is
                 // applied.
