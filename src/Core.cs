@@ -87,13 +87,14 @@ namespace WorldZero
         {
             var m=Json.Deserialize<Manifest>(json);
             if(m==null||string.IsNullOrWhiteSpace(m.version)||m.files==null||m.files.Count==0)throw new Exception("Манифест сервера без версии или без списка файлов");
+            Uri source=Https(endpoint);
             foreach(var f in m.files)
             {
                 // An empty first part means an empty or rooted path; ':' a drive.
                 string[] parts=(f.path??"").Split('/','\\');
                 if(parts[0].Length==0||f.path.Contains(":")||parts.Contains("..")||string.Equals(parts.SkipWhile(s=>s==".").FirstOrDefault(),Work,StringComparison.OrdinalIgnoreCase))throw new Exception("Недопустимый путь в манифесте: "+f.path);
                 if(f.sha256==null||!Regex.IsMatch(f.sha256,"^[0-9a-fA-F]{64}\\z"))throw new Exception("Неверная контрольная сумма SHA-256 в манифесте: "+f.path);
-                f.url=Https(new Uri(Https(endpoint),f.url).AbsoluteUri).AbsoluteUri;
+                f.url=Https(new Uri(source,f.url).AbsoluteUri).AbsoluteUri;
             }
             return m;
         }
