@@ -205,7 +205,7 @@ namespace WorldZero
                         Log("Соединение с сервером обновлений…");
                         var m=Core.Parse(Core.FetchManifest(endpoint,cancellation.Token),endpoint);
                         Log("Последняя версия: "+m.version);
-                        return Core.Inspect(root,m,new Action<string>(Log),cancellation.Token);
+                        return Core.Inspect(root,m,Log,cancellation.Token);
                     }
                 });
                 // Update stays disabled when the plan has no actions, even though the plan itself
@@ -249,12 +249,12 @@ namespace WorldZero
                         // Recover runs under the same folder lock as Apply, before it, so any
                         // leftovers from an interrupted earlier run are handled before new files
                         // are written.
-                        Core.Recover(root,new Action<string>(Log));
+                        Core.Recover(root,Log);
                         // Progress updates are throttled to one per 100 ms, but a final call with
                         // done equal to total always goes through, so the bar can reach its end.
                         // The bar runs from 0 to 1000, so 450 of 900 bytes gives 500 and "50%". A
                         // total of zero shows 0 rather than dividing by zero.
-                        return Core.Apply(root,current,extras,new Action<string>(delegate(string text){if(text.StartsWith("Применяю")){applying=true;UI(delegate{cancel.Enabled=false;status.Text="Применяю обновление…";});}Log(text);}),new Action<long,long>(delegate(long done,long total){long now=Stopwatch.GetTimestamp()/(Stopwatch.Frequency/1000);if(done<total&&now-lastProgress<100)return;lastProgress=now;UI(delegate{progress.Value=total==0?0:(int)Math.Min(1000,done*1000.0/total);percent.Text=(total==0?0:done*100.0/total).ToString("0")+"%";});}),cancellation.Token,new Action<PackFile,string,Action<long>,CancellationToken>(Core.Download));
+                        return Core.Apply(root,current,extras,delegate(string text){if(text.StartsWith("Применяю")){applying=true;UI(delegate{cancel.Enabled=false;status.Text="Применяю обновление…";});}Log(text);},delegate(long done,long total){long now=Stopwatch.GetTimestamp()/(Stopwatch.Frequency/1000);if(done<total&&now-lastProgress<100)return;lastProgress=now;UI(delegate{progress.Value=total==0?0:(int)Math.Min(1000,done*1000.0/total);percent.Text=(total==0?0:done*100.0/total).ToString("0")+"%";});},cancellation.Token,Core.Download);
                     }
                 });
                 // The installed version is taken from the latest version label, and the plan is
