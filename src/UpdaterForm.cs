@@ -236,8 +236,7 @@ namespace WorldZero
                 // A running Java process is treated as the game being open, and the update stops
                 // before anything is touched.
                 ValidateFolder();if(applying||JavaRunning()){Log("Закрой Minecraft и лаунчер перед обновлением.");return;}
-                DialogResult confirm=MessageBox.Show(this,"Обновление подменит файлы сборки. Миры и личные настройки будут сохранены. Продолжить?","Подтвердите обновление",MessageBoxButtons.OKCancel,MessageBoxIcon.Question);
-                if(confirm!=DialogResult.OK)return;
+                if(MessageBox.Show(this,"Обновление подменит файлы сборки. Миры и личные настройки будут сохранены. Продолжить?","Подтвердите обновление",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return;
                 Busy(true);cancellation=new CancellationTokenSource();progress.Value=0;status.Text="Подготовка обновления и создание предварительного резерва…";
                 // The plan, folder and checkbox are captured on the UI thread before the
                 // background task starts. This way a later change to the form cannot alter what is
